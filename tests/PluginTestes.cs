@@ -85,7 +85,7 @@ namespace ProgressionTaskBar
         {
             new Hospedeiro(pasta);
             File.WriteAllText(Arquivo, File.ReadAllText(Arquivo).Replace("Enabled = True", "Enabled = false"));
-            Hospedeiro hospedeiro = Aberta();
+            Hospedeiro hospedeiro = new Hospedeiro(pasta);
             hospedeiro.Comando("world");
 
             Assert.Equal(Fechada, hospedeiro.Comando("key F6"));
